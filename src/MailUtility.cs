@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Configuration;
+using System.Threading.Tasks;
+using SendGrid;
+using SendGrid.Helpers.Mail;
+
+namespace SAPATCApiInvoke
+{
+    /// <summary>
+    /// Both methods use the "sendgridapi" key and send to the address in "PRReceiverDL".
+    /// </summary>
+    public static class MailUtility
+    {
+        public static async Task SendEmail_PullReqNotification()
+        {
+            var apikey = ConfigurationManager.AppSettings["sendgridapi"];
+            var client = new SendGridClient(apikey);
+            var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
+            var subject = "Raise Pull Request";
+            var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
+            var plainTextContext = "Build pipeline execution is completed. Please proceed to raise pull request to Master branch.";
+            var htmlContent = "<strong>Build pipeline execution is completed. Please proceed to raise pull request to Master branch.</strong>";
+            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
+            var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
+            Console.WriteLine($"Response: {response.StatusCode}");
+            Console.WriteLine(response.Headers);
+        }
+
+        /// <summary>
+        /// The message goes out as plain text and, wrapped in strong, as HTML. The file
+        /// filePath/fileName is attached and must exist, or File.ReadAllText throws.
+        /// </summary>
+        public static async Task SendEmail(string strMessage, string fileName, string filePath)
+        {
+            var apikey = ConfigurationManager.AppSettings["sendgridapi"];
+            var client = new SendGridClient(apikey);
+            var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
+            var subject = "Raise Pull Request";
+            var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
+            var plainTextContext = strMessage;
+            var htmlContent = "<strong>"+ strMessage + "</strong>";
+            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
+             // ASCII encoding turns every non-ASCII character of the report into '?'.
+             var  byteData = System.Text.Encoding.ASCII.GetBytes(File.ReadAllText(filePath+"/" + fileName));
+            msg.AddAttachment(fileName,Convert.ToBase64String(byteData), "html", "attachment", null);
+            var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
+        }
+    }
+}
