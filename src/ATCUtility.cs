@@ -28,7 +28,7 @@ namespace SAPATCApiInvoke
         public static void GetATCFiles (string ipAddress, string filePath, string taskType,string ghtoken)
          {
 
-             GitHubClient client = new GitHubClient(new ProductHeaderValue("SAP-DevOps"));
+             GitHubClient client = new GitHubClient(new Octokit.ProductHeaderValue("SAP-DevOps"), new Uri(ConfigurationManager.AppSettings["githubBaseAddress"]));
              var tokenAuth = new Credentials(ghtoken);
 
              client.Credentials = tokenAuth;

@@ -16,7 +16,7 @@ namespace SAPATCApiInvoke
         public static async Task SendEmail_PullReqNotification()
         {
             var apikey = ConfigurationManager.AppSettings["sendgridapi"];
-            var client = new SendGridClient(apikey);
+            var client = new SendGridClient(apikey, ConfigurationManager.AppSettings["sendgridHost"]);
             var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
             var subject = "Raise Pull Request";
             var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
@@ -35,15 +35,14 @@ namespace SAPATCApiInvoke
         public static async Task SendEmail(string strMessage, string fileName, string filePath)
         {
             var apikey = ConfigurationManager.AppSettings["sendgridapi"];
-            var client = new SendGridClient(apikey);
+            var client = new SendGridClient(apikey, ConfigurationManager.AppSettings["sendgridHost"]);
             var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
             var subject = "Raise Pull Request";
             var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
             var plainTextContext = strMessage;
             var htmlContent = "<strong>"+ strMessage + "</strong>";
             var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
-             // ASCII encoding turns every non-ASCII character of the report into '?'.
-             var  byteData = System.Text.Encoding.ASCII.GetBytes(File.ReadAllText(filePath+"/" + fileName));
+             var  byteData = System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(filePath+"/" + fileName));
             msg.AddAttachment(fileName,Convert.ToBase64String(byteData), "html", "attachment", null);
             var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
         }
