@@ -36,9 +36,9 @@ namespace SAPATCApiInvoke
              string owner = ConfigurationManager.AppSettings["owner"];
              string branch = ConfigurationManager.AppSettings["branch"];
              string targetFile = ConfigurationManager.AppSettings["targetFileForATC"];
-             // The ref "Dev" is passed as the commit reference, so this reads the head commit of
-             // that ref. .Result blocks until GitHub answers.
-             GitHubCommit commitsData = client.Repository.Commit.Get(owner,repo,"Dev").Result;
+             // The branch is passed as the commit reference, so this reads the head commit of
+             // that branch. .Result blocks until GitHub answers.
+             GitHubCommit commitsData = client.Repository.Commit.Get(owner,repo,branch).Result;
              
              // Files[0] throws if the commit has no changed files. Any files after the first are
              // ignored.
@@ -65,8 +65,7 @@ namespace SAPATCApiInvoke
 
         /// <summary>
         /// Step one of three: creates a worklist and passes its id on to the run step. Any
-        /// exception, including a non-success status, is only printed here, so the caller then sees
-        /// no new findings.
+        /// exception, including a non-success status, is printed and rethrown, so the run fails.
         /// </summary>
         public static async Task InvokeATCWorklist(string ipAddress, string filePath, string fileName, string xCsrfToken, string cookieParam)
         {
@@ -90,8 +89,8 @@ namespace SAPATCApiInvoke
                         Console.WriteLine("atc2: " + response?.ToString());
                         response.EnsureSuccessStatusCode();
                         string responseBody = await response.Content.ReadAsStringAsync();
-                        // GetValues throws if there is no Location header. Either way the catch
-                        // below swallows it.
+                        // GetValues throws if there is no Location header, and the catch below
+                        // rethrows it.
                         string worklistId = response.Headers.GetValues("Location").FirstOrDefault();
                         // Keeps the last path segment, e.g. ".../worklists/ABC123" gives "ABC123".
                         worklistId = worklistId.Substring(worklistId.LastIndexOf('/') + 1);
@@ -103,6 +102,7 @@ namespace SAPATCApiInvoke
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 
@@ -124,7 +124,7 @@ namespace SAPATCApiInvoke
                     _httpClient.DefaultRequestHeaders.Add("User-Agent", "Eclipse/4.14.0.v20191210-0610 (win32; x86_64; Java ) ADT/3.10.2");
                     _httpClient.DefaultRequestHeaders.Add("X-sap-adt-profiling", "server-time");
                     // Takes the third path segment, e.g. "a/b/ZREPORT" gives "ZREPORT". A path
-                    // with fewer than three segments throws, and the catch swallows it.
+                    // with fewer than three segments throws, and the catch rethrows it.
                     string modifiedFileName = fileName.Split('/')[2];
                     // The URI always points under programs/programs, so the changed file is
                     // treated as an ABAP program. maximumVerdicts asks for at most 100 verdicts.
@@ -145,6 +145,7 @@ namespace SAPATCApiInvoke
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 
@@ -181,13 +182,11 @@ namespace SAPATCApiInvoke
                         {
                             ATC objATC = new ATC();
                              var atcFinding = xDoc.GetElementsByTagName("atcfinding:finding")[i].Attributes;
-                             // This is the namespace URI declared on the element, so every finding
-                             // gets the same value.
-                             string atcLink = atcFinding.GetNamedItem("xmlns:atcfinding").Value;
+                             // The finding's own URI.
+                             string atcLink = atcFinding.GetNamedItem("adtcore:uri").Value;
                              objATC.atcFindingLink = atcLink;
                              // GetNamedItem returns null for a missing attribute, and .Value then
-                             // throws. Findings added before that stay in the list, and the rest
-                             // are skipped.
+                             // throws; the catch below rethrows it, so the run fails.
                              string checkTitle = atcFinding.GetNamedItem("atcfinding:checkTitle").Value;
                              objATC.checkTitle = checkTitle;
                              string messageId = atcFinding.GetNamedItem("atcfinding:messageId").Value;
@@ -195,7 +194,7 @@ namespace SAPATCApiInvoke
                              string messageTitle = atcFinding.GetNamedItem("atcfinding:messageTitle").Value;
                              objATC.messageTitle = messageTitle;
                              string priority = atcFinding.GetNamedItem("atcfinding:priority").Value;
-                             // A non-numeric priority throws FormatException, which ends parsing
+                             // A non-numeric priority throws FormatException, which fails the run
                              // the same way.
                              objATC.atcPriority = int.Parse(priority);
                              string atcObjectName = atcFinding.GetNamedItem("atcfinding:location").Value;
@@ -214,6 +213,7 @@ namespace SAPATCApiInvoke
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 
@@ -316,7 +316,7 @@ namespace SAPATCApiInvoke
            "<head>" +
            "<style>table" +
            " {border-collapse: collapse;width: 100%;}th,td" +
-           " {text-align: left;padding: 8px;},tr:nth-child(even){background-color: #f2f2f2;}table,th,td{border: 1px solid black;}</style>" +
+           " {text-align: left;padding: 8px;}tr:nth-child(even){background-color: #f2f2f2;}table,th,td{border: 1px solid black;}</style>" +
            "</head>" +
            "<body>" +
            JsonHTMLData +

@@ -26,6 +26,7 @@ namespace SAPATCApiInvoke
             var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
             Console.WriteLine($"Response: {response.StatusCode}");
             Console.WriteLine(response.Headers);
+            if (!response.IsSuccessStatusCode) throw new Exception("Mail not sent: " + response.StatusCode);
         }
 
         /// <summary>
@@ -43,8 +44,9 @@ namespace SAPATCApiInvoke
             var htmlContent = "<strong>"+ strMessage + "</strong>";
             var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
              var  byteData = System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(filePath+"/" + fileName));
-            msg.AddAttachment(fileName,Convert.ToBase64String(byteData), "html", "attachment", null);
+            msg.AddAttachment(fileName,Convert.ToBase64String(byteData), "text/html", "attachment", null);
             var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode) throw new Exception("Mail not sent: " + response.StatusCode);
         }
     }
 }

@@ -29,7 +29,8 @@ namespace SAPATCApiInvoke
 
         /// <summary>
         /// Fetches a CSRF token and its session cookie, then starts the task. Only "ATC" is known;
-        /// another task type throws. A failed token request is only printed, like the ATC steps.
+        /// another task type throws. A failed token request is only printed; the worklist step then
+        /// fails.
         /// </summary>
         public static async Task GenerateCsrfToken(string ipAddress, string filePath, string fileName, string taskType)
         {

@@ -116,7 +116,7 @@ string Worklist(List<string> programs)
         foreach (var finding in findings.GetValueOrDefault(program) ?? new List<JsonElement>())
         {
             string Escaped(string name) => SecurityElement.Escape(finding.GetProperty(name).ToString());
-            xml.Append("<atcfinding:finding xmlns:atcfinding=\"http://www.sap.com/adt/atc/finding\"")
+            xml.Append($"<atcfinding:finding xmlns:atcfinding=\"http://www.sap.com/adt/atc/finding\" adtcore:uri=\"/sap/bc/adt/atc/findings/itemid/{Guid.NewGuid():N}\"")
                .Append($" atcfinding:location=\"/sap/bc/adt/programs/programs/{program.ToLower()}/source/main#start={Escaped("line")},0\"")
                .Append($" atcfinding:priority=\"{Escaped("priority")}\" atcfinding:checkTitle=\"{Escaped("checkTitle")}\"")
                .Append($" atcfinding:messageId=\"{Escaped("messageId")}\" atcfinding:messageTitle=\"{Escaped("messageTitle")}\"/>");

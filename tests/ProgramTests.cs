@@ -59,7 +59,7 @@ public class ProgramTests : IClassFixture<StandinsFixture>
         Run("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "SAPATCApiInvoke.dll") }.Concat(arguments).ToArray());
 
     /// <summary>Commits abap/programs/{program} on Dev, then runs the program over the findings.</summary>
-    private (int ExitCode, string Report, List<JsonElement> Mails) Check(string program, string findings, string taskType = "ATC")
+    private (int ExitCode, string Report, List<JsonElement> Mails) Check(string program, string findings, string taskType = "ATC", string sapAddress = null)
     {
         File.WriteAllText(Path.Combine(standins.Repository, "abap", "programs", program), "REPORT " + program.ToLower() + ".");
         Run("git", "-C", standins.Repository, "add", ".");
@@ -68,7 +68,7 @@ public class ProgramTests : IClassFixture<StandinsFixture>
         string outbox = Path.Combine(standins.Folder, "outbox");
         foreach (string mail in Directory.GetFiles(outbox)) File.Delete(mail);
         string report = Directory.CreateDirectory(Path.Combine(standins.Folder, "report-" + program)).FullName;
-        int exitCode = RunProgram(standins.Address, report, taskType, "github-token").ExitCode;
+        int exitCode = RunProgram(sapAddress ?? standins.Address, report, taskType, "github-token").ExitCode;
         return (exitCode, report, Directory.GetFiles(outbox).Select(mail => JsonDocument.Parse(File.ReadAllText(mail)).RootElement).ToList());
     }
 
@@ -106,6 +106,13 @@ public class ProgramTests : IClassFixture<StandinsFixture>
         Assert.Contains("ZFAIL", mail.GetProperty("content")[0].GetProperty("value").GetString());
         Assert.Equal(File.ReadAllBytes(Path.Combine(report, "ATC.html")),
             Convert.FromBase64String(mail.GetProperty("attachments")[0].GetProperty("content").GetString()));
+
+        var (unreadExitCode, _, unreadMails) = Check("ZUNREAD", """
+            {"ZUNREAD": [{"checkTitle": "Naming", "messageId": "NAME3", "messageTitle": "Name too short", "priority": "high", "line": 4},
+                         {"checkTitle": "Security", "messageId": "SEC1", "messageTitle": "Injection", "priority": 1, "line": 7}]}
+            """);
+        Assert.NotEqual(0, unreadExitCode);
+        Assert.Empty(unreadMails);
     }
 
     [Fact]
@@ -118,5 +125,9 @@ public class ProgramTests : IClassFixture<StandinsFixture>
         var (unknownTaskExitCode, _, mails) = Check("ZTASK", "{}", "XYZ");
         Assert.NotEqual(0, unknownTaskExitCode);
         Assert.Empty(mails);
+
+        var (sapErrorExitCode, _, sapErrorMails) = Check("ZERROR", "{}", sapAddress: standins.Address + "/no-sap");
+        Assert.NotEqual(0, sapErrorExitCode);
+        Assert.Empty(sapErrorMails);
     }
 }
