@@ -302,7 +302,7 @@ namespace SAPATCApiInvoke
                                                  }
                                      };
 
-              var JsonHTMLData = listATC.ToHtmlTable(atcProperties,tableStyle,
+              var htmlTable = listATC.ToHtmlTable(atcProperties,tableStyle,
                                      atcObj => atcObj.atcObjectName,
                                      atcObj => atcObj.atcFindingLink,
                                      atcObj => atcObj.checkTitle,
@@ -310,8 +310,8 @@ namespace SAPATCApiInvoke
                                      atcObj  => atcObj.messageTitle,
                                      atcObj => atcObj.atcPriority);
             // Holds only the table markup. filePath must be an existing directory.
-            File.WriteAllText(filePath+"/" + "ATC.md", JsonHTMLData);
-            string JsonHtmlData_Text = "<html " +
+            File.WriteAllText(filePath+"/" + "ATC.md", htmlTable);
+            string htmlPage = "<html " +
            "xmlns=\"http://www.w3.org/1999/xhtml\">" +
            "<head>" +
            "<style>table" +
@@ -319,14 +319,14 @@ namespace SAPATCApiInvoke
            " {text-align: left;padding: 8px;}tr:nth-child(even){background-color: #f2f2f2;}table,th,td{border: 1px solid black;}</style>" +
            "</head>" +
            "<body>" +
-           JsonHTMLData +
+           htmlTable +
            "</body>" +
             "</html>";
              // Resets the attributes of the directory filePath before ATC.html is written into it.
              File.SetAttributes(filePath, FileAttributes.Normal);
              // GetATCFiles mails this file by the literal name "ATC.html", so the two names must
              // stay equal.
-             File.WriteAllText(filePath+"/ATC.html",JsonHtmlData_Text);
+             File.WriteAllText(filePath+"/ATC.html",htmlPage);
 
         }
     }

@@ -20,9 +20,9 @@ namespace SAPATCApiInvoke
             var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
             var subject = "Raise Pull Request";
             var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
-            var plainTextContext = "Build pipeline execution is completed. Please proceed to raise pull request to Master branch.";
+            var plainTextContent = "Build pipeline execution is completed. Please proceed to raise pull request to Master branch.";
             var htmlContent = "<strong>Build pipeline execution is completed. Please proceed to raise pull request to Master branch.</strong>";
-            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
+            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContent, htmlContent);
             var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
             Console.WriteLine($"Response: {response.StatusCode}");
             Console.WriteLine(response.Headers);
@@ -40,9 +40,9 @@ namespace SAPATCApiInvoke
             var from = new EmailAddress("devops.admin@mail.example", "Devops Administrator");
             var subject = "Raise Pull Request";
             var to = new EmailAddress(ConfigurationManager.AppSettings["PRReceiverDL"], "Developer");
-            var plainTextContext = strMessage;
+            var plainTextContent = strMessage;
             var htmlContent = "<strong>"+ strMessage + "</strong>";
-            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContext, htmlContent);
+            var msg = MailHelper.CreateSingleEmail(from, to, subject, plainTextContent, htmlContent);
              var  byteData = System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(filePath+"/" + fileName));
             msg.AddAttachment(fileName,Convert.ToBase64String(byteData), "text/html", "attachment", null);
             var response = await client.SendEmailAsync(msg).ConfigureAwait(false);
